@@ -1,0 +1,8 @@
+namespace TelmeNex
+{
+    public enum RoleNoise
+    {
+        Initiateur = 0,
+        Repondeur = 1,
+    }
+}

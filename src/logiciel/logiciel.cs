@@ -1,0 +1,9 @@
+namespace TelmeNex {
+
+public sealed class ResultatOuverture
+{
+    public string Etat;
+    public int Pid;
+}
+
+}
