@@ -88,6 +88,10 @@ namespace TelmeNex
             {
                 return false;
             }
+            catch (NotImplementedException)
+            {
+                return false;
+            }
             catch (ArgumentException)
             {
                 return false;

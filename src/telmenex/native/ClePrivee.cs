@@ -80,6 +80,10 @@ namespace TelmeNex
             {
                 return null;
             }
+            catch (NotImplementedException)
+            {
+                return null;
+            }
             finally
             {
                 Array.Clear(octets, 0, octets.Length);
