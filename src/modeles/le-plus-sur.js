@@ -1,0 +1,3 @@
+// Niveau le plus sûr : ni JavaScript ni WebRTC.
+user_pref("javascript.enabled", false);
+user_pref("media.peerconnection.enabled", false);
