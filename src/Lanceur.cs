@@ -70,7 +70,7 @@ public static class Lanceur {
     }
 
     private static string DossierModeles() {
-        return Path.Combine(Path.GetDirectoryName(typeof(Lanceur).Assembly.Location), "modeles");
+        return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "modeles");
     }
 
     // Null si un modèle manque: compte.ouvrir répond alors "indisponible".
