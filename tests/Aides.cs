@@ -89,7 +89,10 @@ namespace TelmeNex.Tests {
                     HttpListenerContext c;
                     try { c = ecoute.GetContext(); } catch (Exception) { return; }
                     byte[] b;
-                    if (Fichiers.TryGetValue(c.Request.Url.AbsolutePath, out b)) c.Response.OutputStream.Write(b, 0, b.Length);
+                    if (Fichiers.TryGetValue(c.Request.Url.AbsolutePath, out b)) {
+                        c.Response.ContentLength64 = b.Length;
+                        c.Response.OutputStream.Write(b, 0, b.Length);
+                    }
                     else c.Response.StatusCode = 404;
                     c.Response.Close();
                 }
