@@ -1,4 +1,3 @@
-// Profil portable : pas de navigateur par défaut, pas d'accueil de première ouverture.
 user_pref("browser.shell.checkDefaultBrowser", false);
 user_pref("browser.aboutwelcome.enabled", false);
 user_pref("browser.startup.homepage_override.mstone", "ignore");

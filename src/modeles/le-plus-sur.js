@@ -1,3 +1,2 @@
-// Niveau le plus sûr : ni JavaScript ni WebRTC.
 user_pref("javascript.enabled", false);
 user_pref("media.peerconnection.enabled", false);

@@ -1,4 +1,3 @@
-// Niveau plus sûr : sans JIT, MathML, polices Graphite et SVG, WebGL ; ICE sans candidats locaux.
 user_pref("javascript.options.ion", false);
 user_pref("javascript.options.baselinejit", false);
 user_pref("javascript.options.native_regexp", false);
