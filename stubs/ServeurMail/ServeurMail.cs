@@ -1,13 +1,13 @@
-/* Stand-in for the mail directory server, which can't be had here: it serves,
- * on 127.0.0.1 only, the encrypted directory of one account, sealed exactly as
- * MailClient and MailRepertoire open it.
+/* Remplaçant du serveur de répertoire mail, qu'on ne peut pas avoir ici : il
+ * sert, sur 127.0.0.1 seulement, le répertoire chiffré d'un compte, scellé
+ * exactement comme MailClient et MailRepertoire l'ouvrent.
  *
  *   mono ServeurMail.exe PORT donnees.json
  *
- * donnees.json holds what the Talranor app would have uploaded:
+ * donnees.json contient ce que l'appli Talranor aurait envoyé :
  *   {"cle":"KZ1-...","epoque":1,"rev":1,
  *    "comptes":{"<mbxId, 32 hex>":{"addr":"...","label":"...","del":false}}}
- * It is read again at each request.
+ * Il est relu à chaque requête.
  */
 using System;
 using System.Collections.Generic;
