@@ -12,7 +12,7 @@ namespace TelmeNex.Tests {
             Assert.Equal("proxy.example", ReglagesCompte.HoteValide("proxy.example"));
             Assert.Equal("10.0.0.1", ReglagesCompte.HoteValide("10.0.0.1"));
             Assert.Equal("[::1]", ReglagesCompte.HoteValide("[0:0::1]"));
-            foreach (string h in new[] { "Proxy.example", "10.0.0.01", "10.0.0.256", "[fe80::1%2]", "123", "a..b", "-a.b", "", null })
+            foreach (string h in new[] { "Proxy.example", "10.0.0.01", "10.0.0.256", "10.0.0.1\n", "[fe80::1%2]", "123", "a..b", "-a.b", "", null })
                 Assert.Null(ReglagesCompte.HoteValide(h));
         }
 

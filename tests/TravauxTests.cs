@@ -150,6 +150,7 @@ namespace TelmeNex.Tests {
                 Assert.Contains("\"utilisateur\":null,\"motDePasseDefini\":false", r.T("{\"n\":5,\"t\":\"reglages.lire\",\"id\":\"" + id + "\"}"));
                 Assert.Equal("{\"n\":6,\"err\":\"valeur\"}", r.T("{\"n\":6,\"t\":\"reglages.ecrire\",\"id\":\"" + id + "\",\"niveau\":\"max\"}"));
                 Assert.Equal("{\"n\":7,\"ok\":{\"niveau\":\"standard\",\"effacerFermeture\":true,\"proxy\":null}}", r.T("{\"n\":7,\"t\":\"reglages.lire\",\"id\":\"accueil\"}"));
+                Assert.Equal("{\"n\":8,\"err\":\"valeur\"}", r.T("{\"n\":8,\"t\":\"reglages.ecrire\",\"id\":\"" + id + "\",\"proxy\":{\"type\":\"http\",\"hote\":\"p.example\\n\",\"port\":3128}}"));
             }
         }
 

@@ -29,7 +29,7 @@ namespace TelmeNex
         }
         public static bool NiveauValide(string n) { return n == Standard || n == PlusSur || n == LePlusSur; }
         static readonly Regex ReNomDns = new Regex(
-            @"^(?=.{1,253}$)([a-z0-9]([a-z0-9-]{0,61}[a-z0-9])?)(\.[a-z0-9]([a-z0-9-]{0,61}[a-z0-9])?)*$");
+            @"^(?=.{1,253}\z)([a-z0-9]([a-z0-9-]{0,61}[a-z0-9])?)(\.[a-z0-9]([a-z0-9-]{0,61}[a-z0-9])?)*\z");
 
         // Hôte valide -> forme canonique, sinon null.
         // Nom DNS en minuscules, IPv4 pointée sans zéros de tête,
@@ -47,7 +47,7 @@ namespace TelmeNex
                     return "[" + ip6.ToString() + "]";
                 return null;
             }
-            if (Regex.IsMatch(h, @"^\d{1,3}(\.\d{1,3}){3}$"))
+            if (Regex.IsMatch(h, @"^\d{1,3}(\.\d{1,3}){3}\z"))
             {
                 foreach (string o in h.Split('.'))
                 {
