@@ -24,7 +24,7 @@ namespace TelmeNex
             string entier = Path.GetFullPath(racine).TrimEnd('\\');
             if (entier.StartsWith("\\\\", StringComparison.Ordinal))
                 throw new ArgumentException("chemin reseau refuse");
-            if (!Regex.IsMatch(entier, @"^[A-Za-z]:\\"))
+            if (!Regex.IsMatch(entier, @"^[A-Za-z]:(\\|\z)"))
                 throw new ArgumentException("chemin local absolu attendu");
             var sb = new StringBuilder();
             string avec = entier.Replace('\\', '/');
@@ -36,7 +36,7 @@ namespace TelmeNex
                            c == '_' || c == '.' || c == ':' || c == '~';
                 if (sur) sb.Append(c);
                 else
-                    foreach (byte b in Encoding.UTF8.GetBytes(c.ToString()))
+                    foreach (byte b in Encoding.UTF8.GetBytes(char.IsSurrogatePair(avec, i) ? avec.Substring(i++, 2) : c.ToString()))
                         sb.Append('%').Append(b.ToString("X2"));
             }
             return sb.ToString();
