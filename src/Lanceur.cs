@@ -17,7 +17,7 @@ public static class Lanceur {
 
     [STAThread]
     public static int Main(string[] args) {
-        string racine = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+        string racine = Path.GetDirectoryName(typeof(Lanceur).Assembly.Location);
         ConfigRelais cfg = Configuration(racine, ConfigurationManager.AppSettings);
         if (args.Length > 0) {
             RoleRelais role;
