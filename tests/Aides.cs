@@ -9,6 +9,10 @@ using System.Text;
 using System.Threading;
 using TelmeNex.Stubs;
 
+// Un test à la fois : Mono crée sa clé DPAPI au premier usage, et deux tests en
+// parallèle en créeraient chacun une.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace TelmeNex.Tests {
     /// <summary>
     /// Une racine temporaire et la configuration que le démarrage en fait. Seules les
