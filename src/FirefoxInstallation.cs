@@ -36,7 +36,7 @@ namespace TelmeNex {
         public static void Telecharger(string url, long tailleAttendue, string sha256Attendu,
                                        string destination, int delaiSecondes, bool permettreHttpLocal = false) {
             if (!AdresseAdmise(url, permettreHttpLocal)) throw new RefusInstallation("adresse non https");
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | (SecurityProtocolType)0x3000;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
             string partiel = destination + ".part";
             try {
                 var requete = (HttpWebRequest)WebRequest.Create(url);

@@ -466,8 +466,7 @@ namespace TelmeNex
 
         private static byte[] Requete(string url, string dirIdHex, string bearer, int max, int delaiSecondes)
         {
-            // Tls12 + Tls13 (Tls13 en numerique : nom inconnu des anciens frameworks)
-            System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | (SecurityProtocolType)12288;
+            System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
             HttpWebRequest r = (HttpWebRequest)WebRequest.Create(url);
             r.Method = "GET";
             r.AllowAutoRedirect = false;      // jamais de suivi de redirection vers une autre origine

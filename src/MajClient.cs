@@ -46,7 +46,7 @@ public static class MajClient {
     }
 
     private static string Lire(string url, int delaiSecondes) {
-        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(3072 | 12288);
+        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
         HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
         req.Method = "GET";
         req.AllowAutoRedirect = false;
