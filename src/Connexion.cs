@@ -17,8 +17,8 @@ namespace TelmeNex
             byte[] ikm = null, ks = null;
             try
             {
-                ikm = AccountSecret.Deriver(cle.Dh, "talranor-mail-v1");
-                ks = AccountSecret.Deriver(cle.Dh, "telmenex-v1");
+                ikm = AccountSecret.Deriver(cle.Dh, AccountSecret.LabelMail);
+                ks = AccountSecret.Deriver(cle.Dh, AccountSecret.LabelSearch);
                 var c = new CompteLocal { IkmMail = ikm, KSearch = ks, UserId16 = cle.UserId16 };
                 string chemin = Relais.FichierCompte(cfg);
                 CompteLocal ancien = null;

@@ -166,7 +166,7 @@ namespace TelmeNex {
             if (!File.Exists(exe)) throw new RefusInstallation("firefox.exe absent apres extraction");
             VerifierBinaire(exe);
             string version = VersionApplication(Path.Combine(core, "application.ini"));
-            if (!VersionAuMoins(version, "153.5.1")) throw new RefusInstallation("version de Firefox trop ancienne : " + version);
+            if (!VersionAuMoins(version, SourceFirefox.VersionMinimale)) throw new RefusInstallation("version de Firefox trop ancienne : " + version);
             return core;
         }
 

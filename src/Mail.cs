@@ -64,7 +64,7 @@ namespace TelmeNex
                     vivants++;
                 }
             }
-            if (vivants > 5) throw new InvalidDataException("trop de comptes vivants");
+            if (vivants > VivantsMax) throw new InvalidDataException("trop de comptes vivants");
             return r;
         }
 
@@ -416,14 +416,14 @@ namespace TelmeNex
             try
             {
                 // 1) epoque
-                Dictionary<string, object> e = Lire(Requete(baseUrl + "dir/epoch", dirIdHex, null, 1024, delaiSecondes));
+                Dictionary<string, object> e = Lire(Requete(baseUrl + "dir/epoch", dirIdHex, null, MailRepertoire.MaxReponseEpoque, delaiSecondes));
                 long epoque = Entier(e, "epoch", new string[] { "epoch" });
                 if (epoque < dernierE) throw new ErreurMail("retour-arriere", "epoque plus ancienne que la derniere vue");
                 if (dernierE > 0 && epoque > dernierE + 1000) throw new ErreurMail("epoque", "epoque trop eloignee de la derniere vue");
                 dirToken = MailRepertoire.DirTokenKey(ikm, epoque);
                 // 2) repertoire
                 Dictionary<string, object> d = Lire(Requete(baseUrl + "dir", dirIdHex,
-                    MailRepertoire.Base64Url(dirToken), 512 * 1024, delaiSecondes));
+                    MailRepertoire.Base64Url(dirToken), MailRepertoire.MaxReponseRepertoire, delaiSecondes));
                 string[] cles = { "rev", "epoch", "wrapRec", "blob" };
                 long rev = Entier(d, "rev", cles);
                 long epoque2 = Entier(d, "epoch", cles);

@@ -66,7 +66,7 @@ public static class Relais {
         long n = -1;
         try {
             var js = new JavaScriptSerializer();
-            js.MaxJsonLength = 65536;
+            js.MaxJsonLength = MessagerieNative.MaxEntree;
             js.RecursionLimit = 4;
             o = js.DeserializeObject(brut) as Dictionary<string, object>;
         } catch (ArgumentException) { return Erreur(-1, "requete"); }
