@@ -412,7 +412,7 @@ namespace TelmeNex
                 throw new ErreurMail("reseau", "adresse non https");
             byte[] dirId = MailRepertoire.DirId(ikm);
             string dirIdHex = MailRepertoire.Hex(dirId);
-            byte[] dirToken = null, kekRec = null, wrapRec = null, dirKey = null, brut = null;
+            byte[] dirToken = null, kekRec = null, amk = null, dirKey = null, brut = null;
             try
             {
                 // 1) epoque
@@ -441,8 +441,8 @@ namespace TelmeNex
                 try
                 {
                     kekRec = MailRepertoire.KekRec(ikm);
-                    wrapRec = MailRepertoire.OuvrirWrapRec(kekRec, wrap, dirIdHex, epoque);
-                    dirKey = MailRepertoire.DirKey(wrapRec, epoque);
+                    amk = MailRepertoire.OuvrirWrapRec(kekRec, wrap, dirIdHex, epoque);
+                    dirKey = MailRepertoire.DirKey(amk, epoque);
                     brut = MailRepertoire.OuvrirRepertoire(dirKey, blob, dirIdHex, rev, epoque);
                 }
                 catch (System.Security.Cryptography.CryptographicException)
@@ -459,7 +459,7 @@ namespace TelmeNex
             {
                 // jetons, cles et texte clair nuls apres CHAQUE recuperation (succes, echec,
                 // refus de forme, erreur reseau)
-                byte[][] sac = { dirId, dirToken, kekRec, wrapRec, dirKey, brut };
+                byte[][] sac = { dirId, dirToken, kekRec, amk, dirKey, brut };
                 foreach (byte[] s in sac) if (s != null) Array.Clear(s, 0, s.Length);
             }
         }

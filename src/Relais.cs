@@ -188,7 +188,7 @@ public static class Relais {
                             foreach (var k in mp.Keys) if (k != "type" && k != "hote" && k != "port" && k != "utilisateur" && k != "motDePasse") return Erreur(n, "valeur");
                             object pv;
                             if (!mp.TryGetValue("port", out pv) || !(pv is int)) return Erreur(n, "valeur");
-                            string l0 = (rg.Proxy == null ? null : rg.Proxy.MotDePasse);
+                            string ancienMotDePasse = (rg.Proxy == null ? null : rg.Proxy.MotDePasse);
                             // motDePasse absent = on garde celui d'avant tant
                             // qu'un identifiant reste. Sans identifiant, il
                             // est effacé.
@@ -199,7 +199,7 @@ public static class Relais {
                                 Utilisateur = mp.ContainsKey("utilisateur") ? mp["utilisateur"] as string : null
                             };
                             if (mp.ContainsKey("motDePasse")) p.MotDePasse = mp["motDePasse"] as string;
-                            else p.MotDePasse = p.Utilisateur == null ? null : l0;
+                            else p.MotDePasse = p.Utilisateur == null ? null : ancienMotDePasse;
                             rg.Proxy = p;
                         }
                     }
@@ -465,8 +465,8 @@ public static class Relais {
         if (h == IntPtr.Zero) return null;
         try {
             var sb = new StringBuilder(1024);
-            int tailleEtat = sb.Capacity;
-            return QueryFullProcessImageNameW(h, 0, sb, ref tailleEtat) ? sb.ToString() : null;
+            int taille = sb.Capacity;
+            return QueryFullProcessImageNameW(h, 0, sb, ref taille) ? sb.ToString() : null;
         } finally { CloseHandle(h); }
     }
 
