@@ -274,7 +274,7 @@ public static class Relais {
                     case "non-relie": o["etat"] = "non-relie"; break;
                     default: o["etat"] = "occupe"; break;
                 }
-                return Ok(n, "{\"etat\":\"" + (string)o["etat"] + "\"}");
+                return Ok(n, js.Serialize(o));
             }
             case "chest.delier": {
                 // Lien seulement, jamais le secret.
